@@ -6,9 +6,9 @@ public static class StarProfile
     /// <summary>
     /// The mean PSF of up to <paramref name="maxStars"/> of the stars, brightest first: each a
     /// (2*half+1)-pixel cutout around its rounded centroid, less the median of the cutout's border,
-    /// divided by its flux; stars whose cutout leaves the frame are skipped. The mean is scaled to
-    /// its peak, stretched by asinh(3v)/asinh(3) to bytes and magnified <paramref name="magnify"/>
-    /// times. With no star stacked, a black image of the same size. Count is the number stacked.
+    /// divided by its flux; stars whose cutout leaves the frame, or holds a pixel brighter than the
+    /// star's own peak, are skipped. The mean is scaled to its peak, stretched by asinh(3v)/asinh(3)
+    /// to bytes and magnified <paramref name="magnify"/> times. With no star stacked, a black image of the same size. Count is the number stacked.
     /// </summary>
     public static (PreviewImage Image, int Count) Stack(FitsImage img, IReadOnlyList<Star> stars, int half, int magnify, int maxStars)
     {
@@ -23,6 +23,9 @@ public static class StarProfile
             for (int i = 0; i < size; i++)
                 for (int j = 0; j < size; j++)
                     cut[i * size + j] = img[cy - half + i, cx - half + j];
+            // A brighter neighbour in the cutout would outweigh the star itself once divided by its flux.
+            int peakAt = Array.IndexOf(cut, cut.Max());
+            if (Math.Abs(peakAt / size - half) > 1 || Math.Abs(peakAt % size - half) > 1) continue;
             double bkg = Stats.Median(cut.Where((_, k) => k / size is 0 || k / size == size - 1 || k % size is 0 || k % size == size - 1));
             for (int k = 0; k < cut.Length; k++) mean[k] += (cut[k] - bkg) / s.Flux;
             count++;
