@@ -8,7 +8,8 @@ public static class StarProfile
     /// (2*half+1)-pixel cutout around its rounded centroid, less the median of the cutout's border,
     /// divided by its flux; stars whose cutout leaves the frame, or holds a pixel brighter than the
     /// star's own peak, are skipped. The mean is scaled to its peak, stretched by asinh(3v)/asinh(3)
-    /// to bytes and magnified <paramref name="magnify"/> times. With no star stacked, a black image of the same size. Count is the number stacked.
+    /// to bytes and magnified <paramref name="magnify"/> times. With no star stacked, a black image
+    /// of the same size. Count is the number stacked.
     /// </summary>
     public static (PreviewImage Image, int Count) Stack(FitsImage img, IReadOnlyList<Star> stars, int half, int magnify, int maxStars)
     {
