@@ -36,7 +36,7 @@ public static class GridOps
                 for (int k = 0; k < v.Length; k++) v[k] -= dot * q[k];
             }
             double norm = Math.Sqrt(v.Sum(x => x * x));
-            if (norm <= 1e-9 * scale || norm == 0) continue;
+            if (norm <= 1e-9 * scale) continue;
             for (int k = 0; k < v.Length; k++) v[k] /= norm;
             basis.Add(v);
         }

@@ -56,10 +56,10 @@ public static class Halo
                 count[ring]++;
             }
         double level = Level * sum[0];
-        for (int k = 1, prev = 0; k <= MaxRadius; prev = k++)
+        for (int k = 1; k <= MaxRadius; k++)
         {
-            double a = sum[prev] / count[prev], b = sum[k] / count[k];
-            if (b < level) return prev + (a - level) / (a - b);
+            double a = sum[k - 1] / count[k - 1], b = sum[k] / count[k];
+            if (b < level) return k - 1 + (a - level) / (a - b);
         }
         return MaxRadius;
     }
