@@ -26,25 +26,25 @@ public static class GridOps
         // Project out each basis vector in turn (modified Gram-Schmidt); one that the others
         // already span (a flat reference, a single row) has nothing left and is passed over.
         var basis = new List<double[]>();
-        foreach (Func<int, double> term in new Func<int, double>[] { _ => 1.0, i => reference[i], i => i % cols, i => i / cols })
+        void ProjectOut(double[] v)
         {
-            var v = cells.Select(term).ToArray();
-            double scale = Math.Sqrt(v.Sum(x => x * x));
             foreach (var q in basis)
             {
                 double dot = Dot(v, q);
                 for (int k = 0; k < v.Length; k++) v[k] -= dot * q[k];
             }
-            double norm = Math.Sqrt(v.Sum(x => x * x));
+        }
+        foreach (Func<int, double> term in new Func<int, double>[] { _ => 1.0, i => reference[i], i => i % cols, i => i / cols })
+        {
+            var v = cells.Select(term).ToArray();
+            double scale = Math.Sqrt(Dot(v, v));
+            ProjectOut(v);
+            double norm = Math.Sqrt(Dot(v, v));
             if (norm <= 1e-9 * scale) continue;
             for (int k = 0; k < v.Length; k++) v[k] /= norm;
             basis.Add(v);
         }
-        foreach (var q in basis)
-        {
-            double dot = Dot(residual, q);
-            for (int k = 0; k < residual.Length; k++) residual[k] -= dot * q[k];
-        }
+        ProjectOut(residual);
         var result = Enumerable.Repeat(double.NaN, rows * cols).ToArray();
         for (int k = 0; k < cells.Count; k++) result[cells[k]] = residual[k];
         return result;
