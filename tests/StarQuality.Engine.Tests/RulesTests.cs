@@ -60,6 +60,7 @@ public class RulesTests
         SessionRules.Apply([soft], new RuleSettings(), history);
         Assert.Equal(2.0, soft.RigFwhmRatio);
         Assert.StartsWith("soft for this rig (FWHM 4.0″", Assert.Single(soft.Reasons));
+        Assert.Equal("bad", soft.Verdict);
         Assert.True(soft.SessionUnchecked);
         Assert.Contains("only 1 frame of this target", Assert.Single(soft.Warnings));
     }

@@ -122,6 +122,7 @@ public static class SessionRules
                     f.Warnings.Add($"clouds, bright sky and soft stars not checked - only {frames.Count} "
                         + $"frame{(frames.Count == 1 ? "" : "s")} of this target/filter/exposure that night "
                         + $"(needs {settings.MinSessionFrames}); judge by eye");
+                    if (f.Reasons.Count > 0 && f.Verdict != "unknown") f.Verdict = "bad";
                 }
                 continue;
             }
