@@ -132,7 +132,7 @@ public sealed class FrameResult
     /// <summary>Halo spread of the PSF.</summary>
     public double? HaloSpread { get; set; }
 
-    /// <summary>Ratio of the halo spread to the PSF FWHM.</summary>
+    /// <summary>Halo spread relative to the session's median halo spread.</summary>
     public double? HaloRatio { get; set; }
 
     /// <summary>Whole-rig FWHM ratio retained for context.</summary>

@@ -15,6 +15,8 @@ public class AnalyzeTests
         Assert.InRange(r.MedianHfr, 1.6, 1.9);
         Assert.InRange(r.SkyLevel, 998, 1002);
         Assert.InRange(r.BackgroundNoise, 9.5, 10.5);
+        // A crowded field: the tiles' stars are clipped out of the noise.
+        Assert.InRange(FrameAnalyzer.Analyze(TestFrames.Write(new FrameSpec { Width = 512, Height = 512 })).BackgroundNoise, 9.5, 10.5);
         Assert.InRange(r.CoherentEllip, 0, 0.05);
         Assert.Equal((4, 4), (r.BackgroundMap!.Rows, r.BackgroundMap.Cols));
         int saturated = r.Stars.Count(s => s.IsSaturated);

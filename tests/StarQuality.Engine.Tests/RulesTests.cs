@@ -50,6 +50,25 @@ public class RulesTests
         Assert.All(frames.Skip(3), f => Assert.StartsWith("focus drift? 3 frames in a row 1.50×", Assert.Single(f.Warnings)));
         Assert.All(frames.Take(3), f => Assert.Empty(f.Warnings));
         Assert.All(frames.Skip(1), f => Assert.Equal("good", f.Verdict));
+
+        var lenient = new RuleSettings { RejectFor = IssueClass.All & ~IssueClass.LowAltitude };
+        SessionRules.Apply(frames.Select(f => Judge(f, lenient)).ToList(), lenient);
+        Assert.Equal("good", frames[0].Verdict);
+        Assert.Equal("low altitude (15°, airmass 0.0) - not checked", Assert.Single(frames[0].Warnings));
+    }
+
+    [Fact]
+    public void TransparencyIsClearedWhenTheSessionShrinks()
+    {
+        var rng = new Random(5);
+        var field = Enumerable.Range(0, 60).Select(_ => (X: rng.NextDouble() * 1000, Y: rng.NextDouble() * 800, Flux: 100 + rng.NextDouble() * 1000)).ToList();
+        var frames = Enumerable.Range(0, 5).Select(i => Frame(2, i)).ToList();
+        for (int i = 0; i < frames.Count; i++)
+            frames[i].Stars = field.Select(s => new Star { X = s.X, Y = s.Y, Flux = s.Flux * (i == 4 ? 0.5 : 1) }).ToList();
+        SessionRules.Apply(frames, new RuleSettings());
+        Assert.Equal(0.5, frames[4].Transparency);
+        SessionRules.Apply(frames, new RuleSettings { MinSessionFrames = 6 });
+        Assert.Null(frames[4].Transparency);
     }
 
     [Fact]

@@ -78,7 +78,7 @@ public static class SessionRules
     {
         foreach (var r in results)
         {
-            r.HaloRatio = r.SkyRatio = r.CloudGlow = r.StarRatio = r.FwhmRatio = null;
+            r.HaloRatio = r.SkyRatio = r.CloudGlow = r.StarRatio = r.FwhmRatio = r.Transparency = r.TransparencyLoss = null;
             r.SessionSize = 0;
             r.SessionUnchecked = r.CloudUnchecked = false;
         }
@@ -201,10 +201,8 @@ public static class SessionRules
                             $"bright sky ({f.SkyRatio:0.0}× the session's darkest frames) - moon/twilight/airglow?");
                 }
                 if (settings.MinAltitudeDeg > 0 && f.Altitude is { } alt && alt < settings.MinAltitudeDeg)
-                {
-                    if (f.Reasons.Count == 0) f.RejectedFor = IssueClass.LowAltitude;
-                    f.Reasons.Add($"low altitude ({alt:0}°, airmass {f.Airmass.GetValueOrDefault():0.0})");
-                }
+                    Report(f, settings, IssueClass.LowAltitude,
+                        $"low altitude ({alt:0}°, airmass {f.Airmass.GetValueOrDefault():0.0})");
                 if (f.CloudGlow > settings.CloudGlow)
                     f.Warnings.Add($"cloud glow? brighter patches of sky ({f.CloudGlow * 100:0}% of the noise"
                         + " over the session's sky) - check by eye");
