@@ -360,9 +360,6 @@ public static class SessionRules
     /// </summary>
     private static void ApplyTransparency(List<FrameResult> frames, RuleSettings settings)
     {
-        foreach (var f in frames)
-            f.TransparencyLoss = f.Transparency = null;
-
         foreach (var g in frames.Where(f => f.Stars.Count > 0).GroupBy(f => f.PierSide ?? ""))
         {
             var group = g.ToList();
