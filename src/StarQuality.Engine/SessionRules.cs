@@ -168,21 +168,21 @@ public static class SessionRules
             // Cloud glow: thin cloud/haze brightens patches of sky. Grouped by side of the meridian
             // flip, like everything about the stars, over the frames that have a background map: a
             // frame that failed to read has none.
-            foreach (var gg in frames.Where(f => f.BackgroundMap is not null)
+            foreach (var side in frames.Where(f => f.BackgroundMap is not null)
                 .GroupBy(f => f.PierSide ?? ""))
             {
-                var group = gg.ToList();
-                string? background = group.Count >= settings.MinSessionFrames
-                    ? ComputeCloudGlow(group, settings) ? null
+                var group = side.ToList();
+                string? warning = group.Count >= settings.MinSessionFrames
+                    ? Glow.Compute(group) ? null
                       : "cloud glow not checked - frames of different sizes in this session"
                     : $"cloud glow not checked - only {group.Count} frame{(group.Count == 1 ? "" : "s")}"
-                      + (gg.Key.Length > 0 ? " on the " + gg.Key + " side of the meridian flip" : "")
+                      + (side.Key.Length > 0 ? " on the " + side.Key + " side of the meridian flip" : "")
                       + $" (needs {settings.MinSessionFrames}); judge by eye";
-                if (background is null) continue;
+                if (warning is null) continue;
                 foreach (var f in group)
                 {
                     f.CloudUnchecked = true;
-                    f.Warnings.Add(background);
+                    f.Warnings.Add(warning);
                 }
             }
 
@@ -215,9 +215,6 @@ public static class SessionRules
         }
     }
 
-    private static bool ComputeCloudGlow(List<FrameResult> group, RuleSettings settings)
-        => Glow.Compute(group);
-
     /// <summary>Seeing extrapolated to the zenith, so frames at different altitudes compare fairly: the
     /// seeing that remains once the effect of looking through more or less air is factored out via the airmass
     /// ratio r = airmass^0.6 (Fried/Kolmogorov). With a known floor (the instrument blur in quadrature),
@@ -246,18 +243,18 @@ public static class SessionRules
     {
         var rigKey = new Dictionary<FrameResult, (string Name, double Scale)>(
             ReferenceEqualityComparer.Instance);
-        foreach (var nightGroup in results
+        foreach (var instrument in results
             .Where(r => r.PixelScale is > 0).GroupBy(r => r.Instrument ?? ""))
         {
-            var knownScale = 0.0;
-            var knownMax = 0.0;
-            foreach (var f in nightGroup.OrderBy(r => r.PixelScale))
+            var rigScale = 0.0;
+            var lastScale = 0.0;
+            foreach (var f in instrument.OrderBy(r => r.PixelScale))
             {
                 var s = f.PixelScale!.Value;
                 // The same scale up to a few % of jitter: one rig, however its measured scale wobbles.
-                if (knownScale == 0 || s > knownMax * 1.02) knownScale = s;
-                knownMax = s;
-                rigKey[f] = (nightGroup.Key, knownScale);
+                if (rigScale == 0 || s > lastScale * 1.02) rigScale = s;
+                lastScale = s;
+                rigKey[f] = (instrument.Key, rigScale);
             }
         }
 
@@ -307,14 +304,14 @@ public static class SessionRules
                     Math.Clamp(Stats.Median(fg.Select(f => zenithFwhm(f)!.Value)) / rigMedian,
                                0.6, 1.6));
 
-            var fieldMedian = GridOps.Percentile(
+            var rigBest = GridOps.Percentile(
                 baseline.Select(f => zenithFwhm(f)!.Value / factor.GetValueOrDefault(FilterKey(f), 1.0)).ToList(), 10);
-            if (fieldMedian <= 0) continue;
+            if (rigBest <= 0) continue;
 
             foreach (var f in analysed[g.Key])
             {
                 var z = zenithFwhm(f)!.Value;
-                var threshold = fieldMedian * factor.GetValueOrDefault(FilterKey(f), 1.0);
+                var threshold = rigBest * factor.GetValueOrDefault(FilterKey(f), 1.0);
                 f.RigFwhmRatio = Math.Round(z / threshold, 2);
 
                 if (f.RigFwhmRatio > settings.RigSoftRatio)
@@ -471,7 +468,7 @@ public static class SessionRules
                 var offset = Glow.Offset(f.Stars, anchor.Stars);
                 // No solution to the anchor: try the nearest frame that has one.
                 if (offset is null && previous is not null && Glow.Offset(f.Stars, previous.Stars) is { } viaPrevious)
-                    offset = (result[previous].Dy + viaPrevious.Item1, result[previous].Dx + viaPrevious.Item2);
+                    offset = (result[previous].Dy + viaPrevious.Dy, result[previous].Dx + viaPrevious.Dx);
                 if (offset is not { } placed) continue;
                 result[f] = placed;
                 previous = f;
