@@ -41,7 +41,7 @@ public static class FrameAnalyzer
         int r = (int)Math.Ceiling(clip * sigmaG);
         int size = 2 * r + 1;
 
-        var walked = new List<(Star S, double E1, double E2, double Mdist)>();
+        var measured = new List<(Star S, double E1, double E2, double Width)>();
         foreach (var s in stars.Where(st => !st.IsSaturated).OrderByDescending(st => st.Flux).Take(maxStars))
         {
             int cx = (int)Math.Round(s.X), cy = (int)Math.Round(s.Y);
@@ -86,18 +86,18 @@ public static class FrameAnalyzer
             double m1 = xx + yy, m2 = xx - yy, m3 = 2 * xy;
             if (m1 <= 0) continue;
             double e1 = m2 / m1, e2 = m3 / m1;
-            double mRatio = Math.Sqrt(e1 * e1 + e2 * e2);
-            double width = 0.5 * m1 * (1.0 - mRatio); // minor-axis weighted width, px²
+            double ellipticity = Math.Sqrt(e1 * e1 + e2 * e2);
+            double width = 0.5 * m1 * (1.0 - ellipticity); // minor-axis weighted width, px²
             s.PsfFwhm = AdaptiveFwhm(cut, size, r, xOff, yOff, bkg, 0.5 * m1, sigmaG);
-            walked.Add((s, e1, e2, width));
+            measured.Add((s, e1, e2, width));
         }
 
-        if (walked.Count == 0)
+        if (measured.Count == 0)
             return new List<(double, double)>();
-        double wMed = Stats.Median(walked.Select(m => m.Mdist).ToArray());
-        double maxW = 2.0 * wMed;
-        var results = new List<(double E1, double E2)>(walked.Count);
-        foreach (var (s, e1, e2, width) in walked)
+        double wMed = Stats.Median(measured.Select(m => m.Width));
+        double maxW = MaxMinorAxisRatio * wMed;
+        var results = new List<(double E1, double E2)>(measured.Count);
+        foreach (var (s, e1, e2, width) in measured)
         {
             if (wMed > 0 && width > maxW) continue;
             s.WEllip = Math.Sqrt(e1 * e1 + e2 * e2);
@@ -111,7 +111,7 @@ public static class FrameAnalyzer
     // the weight's variance is re-derived from the measured moment until it converges (at most
     // six rounds). Runaway moments (m2 reaching 0.9 of the weight variance), empty weights or
     // no convergence inside the bound return NaN.
-    private static double AdaptiveFwhm(double[] cutout, int size, int r, double cx, double cy, double bkg, double m2Start, double wStart)
+    private static double AdaptiveFwhm(double[] cutout, int size, int r, double xOff, double yOff, double bkg, double m2Start, double wStart)
     {
         double w2 = wStart * wStart;
         double m2 = m2Start;
@@ -126,10 +126,10 @@ public static class FrameAnalyzer
             double wSum = 0, m2Sum = 0;
             for (int i = 0; i < size; i++)
             {
-                double y = i - r - cy;
+                double y = i - r - yOff;
                 for (int j = 0; j < size; j++)
                 {
-                    double x = j - r - cx;
+                    double x = j - r - xOff;
                     double rr = x * x + y * y;
                     double wt = Math.Exp(-rr / (2.0 * w2)) * (cutout[i * size + j] - bkg);
                     wSum += wt;
@@ -268,20 +268,20 @@ public static class FrameAnalyzer
         var bg = StarDetector.ComputeTileBackground(img, 256);
         var stars = StarDetector.Detect(img, bg, StarDetector.SaturationLevel(img, peak), 5.0, 5, 5000, 0.4);
         r.BackgroundMap = Grid.FromArray(bg.Median, bg.Rows, bg.Cols);
-        r.BackgroundNoise = Stats.Median(bg.Std.Select(v => (double)v).ToArray());
+        r.BackgroundNoise = Stats.Median(bg.Std.Select(v => (double)v));
         r.Stars = stars;
         r.NStars = stars.Count;
         r.UnsaturatedStars = stars.Count(s => !s.IsSaturated);
-        r.SkyLevel = Math.Round(Stats.Median(bg.Median.Select(v => (double)v).ToArray()), 1);
+        r.SkyLevel = Math.Round(Stats.Median(bg.Median.Select(v => (double)v)), 1);
         r.HaloSpread = Halo.Spread(img, r.SkyLevel, r.BackgroundNoise, r.PixelScale);
 
         if (stars.Count == 0)
             return r;
 
-        double fwhm = Stats.Median(stars.Select(s => s.Fwhm).ToArray());
+        double fwhm = Stats.Median(stars.Select(s => s.Fwhm));
         r.MedianFwhm = Math.Round(fwhm, 2);
 
-        double bgMedian = Stats.Median(bg.Median.Select(v => (double)v).ToArray());
+        double bgMedian = Stats.Median(bg.Median.Select(v => (double)v));
         var (medHfr, hfrSd, nHfr) = Hfr.Measure(img, stars, bgMedian, fwhm);
         r.MedianHfr = Math.Round(medHfr, 2);
         r.HfrStDev = Math.Round(hfrSd, 2);
@@ -303,7 +303,7 @@ public static class FrameAnalyzer
             double ce1 = weighted.Average(s => s.E1), ce2 = weighted.Average(s => s.E2);
             r.CoherentEllip = Math.Round(Math.Sqrt(ce1 * ce1 + ce2 * ce2), 3);
             r.TrailAngle = Math.Round(((0.5 * Math.Atan2(ce2, ce1) * 180.0 / Math.PI) % 180.0 + 180.0) % 180.0, 1);
-            r.WEllipMedian = Math.Round(Stats.Median(weighted.Select(s => Math.Sqrt(s.E1 * s.E1 + s.E2 * s.E2)).ToArray()), 3);
+            r.WEllipMedian = Math.Round(Stats.Median(weighted.Select(s => Math.Sqrt(s.E1 * s.E1 + s.E2 * s.E2))), 3);
         }
 
         return r;
