@@ -27,28 +27,20 @@ public static class FieldMapper
         stars.Where(s => !s.IsSaturated && !double.IsNaN(s.PsfFwhm) && s.PsfFwhm > 0 && !double.IsNaN(s.WEllip));
 
     /// <summary>Seeing is an image, not a number: a robust-median FWHM per cell (sensor left-to-right),
-    /// plus the correction fit: a plane (tilt) and a dome (field curvature). Reported in median-FWHM units.</summary>
-    public static FwhmMap Map(IReadOnlyList<Star> stars, int width, int height, double? pixelScale, int cols = 6)
+    /// plus the correction fit: a plane (tilt) and a dome (field curvature). Reported in median-FWHM units.
+    /// Null with fewer than 40 measured stars.</summary>
+    public static FwhmMap? Map(IReadOnlyList<Star> stars, int width, int height, double? pixelScale, int cols = 6)
     {
         var ok = Measured(stars).ToList();
-        if (ok.Count < 40 || width <= 0 || height <= 0) return null!;
+        if (ok.Count < 40 || width <= 0 || height <= 0) return null;
         int rows = Math.Max(2, (int)Math.Round(cols * (double)height / width));
-        var bins = new List<double>[cols * rows];
-        for (int i = 0; i < bins.Length; i++) bins[i] = new List<double>();
-        foreach (var s in ok)
-        {
-            int cx = Math.Clamp((int)(s.X / width * cols), 0, cols - 1);
-            int ry = Math.Clamp((int)((height - 1 - s.Y) / height * rows), 0, rows - 1); // row 0 = top
-            bins[ry * cols + cx].Add(s.PsfFwhm);
-        }
-        var values = bins.Select(b => b.Count >= 3 ? Stats.Median(b) : double.NaN).ToArray();
+        var values = CellValues(ok, width, height, cols, rows);
         double median = Stats.Median(ok.Select(s => s.PsfFwhm));
         var fit = Fit(values, cols, rows, median);
         // Split-half check: fit each alternate half of the stars on its own. A pattern that is field shape
         // shows in both halves; one that shows in only one half is not trusted.
         var halves = new[] { 0, 1 }.Select(h => Fit(CellValues(ok.Where((_, i) => i % 2 == h), width, height, cols, rows), cols, rows, median)).ToArray();
-        bool even; string verdict;
-        (even, verdict) = Describe(fit, halves);
+        var (even, verdict) = Describe(fit, halves);
         return new FwhmMap { Cols = cols, Rows = rows, Values = values, Median = median, PixelScale = pixelScale, Verdict = verdict, Even = even };
     }
 
@@ -69,7 +61,7 @@ public static class FieldMapper
     private sealed record Shape(double Tilt, double Edges, double Angle);
 
     /// Only consistency across halves carries a verdict: mixed motifs and make-believe corrections must not be reported.
-    private static (bool even, string verdict) Describe(Shape shape, Shape[] halves)
+    private static (bool even, string verdict) Describe(Shape? shape, Shape?[] halves)
     {
         if (shape is null) return (true, "Too few stars across the field to map.");
         double tilt = shape.Tilt, edges = shape.Edges;
@@ -100,7 +92,7 @@ public static class FieldMapper
 
     /// <summary>Least squares on (1, x, y, r2) in cell units (x,y in [-1,1], y up). Needs 8+ cells.
     /// Returns the correction shape already expressed in fractions of the median FWHM.</summary>
-    private static Shape Fit(double[] values, int cols, int rows, double median)
+    private static Shape? Fit(double[] values, int cols, int rows, double median)
     {
         var pts = new List<(double X, double Y, double V)>();
         for (int ry = 0; ry < rows; ry++)
@@ -110,7 +102,7 @@ public static class FieldMapper
                 double x = cols > 1 ? 2.0 * cx / (cols - 1) - 1 : 0, y = rows > 1 ? 1 - 2.0 * ry / (rows - 1) : 0;
                 pts.Add((x, y, values[ry * cols + cx]));
             }
-        if (pts.Count < 8 || median <= 0) return null!;
+        if (pts.Count < 8 || median <= 0) return null;
         // normal equations A c = b, c = (k0, kx, ky, kr)
         var A = new double[4, 4]; var b = new double[4];
         foreach (var (x, y, v) in pts)
@@ -123,14 +115,14 @@ public static class FieldMapper
             }
         }
         var c = Solve(A, b);
-        if (c is null) return null!;
+        if (c is null) return null;
         double tilt = 2 * Math.Sqrt(c[1] * c[1] + c[2] * c[2]) / median; // across two half-widths
         double edges = 2 * c[3] / median;
         double angle = Math.Atan2(c[2], c[1]) * 180 / Math.PI;
         return new Shape(tilt, edges, angle);
     }
 
-    private static double[] Solve(double[,] a, double[] b) // naive Gauss-Jordan, 4x4
+    private static double[]? Solve(double[,] a, double[] b) // naive Gauss-Jordan, 4x4
     {
         int n = b.Length;
         var M = (double[,])a.Clone();
@@ -139,7 +131,7 @@ public static class FieldMapper
         {
             int piv = i;
             for (int k = i + 1; k < n; k++) if (Math.Abs(M[k, i]) > Math.Abs(M[piv, i])) piv = k;
-            if (Math.Abs(M[piv, i]) < 1e-12) return null!;
+            if (Math.Abs(M[piv, i]) < 1e-12) return null;
             for (int k = 0; k < n; k++) (M[i, k], M[piv, k]) = (M[piv, k], M[i, k]);
             (r[i], r[piv]) = (r[piv], r[i]);
             for (int k = 0; k < n; k++) if (k != i)

@@ -66,12 +66,12 @@ public class AnalyzeTests
     [Fact]
     public void MapTellsAnEvenFieldFromATiltedOne()
     {
-        var even = FieldMapper.Map(Clear.Value.Stars, 1024, 1024, 1.5);
+        var even = FieldMapper.Map(Clear.Value.Stars, 1024, 1024, 1.5)!;
         Assert.True(even.Even);
         Assert.StartsWith("Even across the field", even.Verdict);
 
         var tilted = FrameAnalyzer.Analyze(TestFrames.Write(new FrameSpec { Stars = 500, FwhmSlope = 0.6 }));
-        var map = FieldMapper.Map(tilted.Stars, tilted.Width, tilted.Height, null);
+        var map = FieldMapper.Map(tilted.Stars, tilted.Width, tilted.Height, null)!;
         Assert.False(map.Even);
         Assert.StartsWith("Stars on the right are about", map.Verdict);
 
