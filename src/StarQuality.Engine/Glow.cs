@@ -25,7 +25,7 @@ public static class Glow
         if (fr.Count < 10 || rf.Count < 10)
             return null;
 
-        var votes = new Dictionary<(int, int), int>();
+        var votes = new Dictionary<(int Dy, int Dx), int>();
         foreach (var f in fr)
             foreach (var r in rf)
             {
@@ -34,8 +34,8 @@ public static class Glow
             }
 
         var (best, bestCount) = votes.MaxBy(kv => kv.Value);
-        int second = votes.Where(kv => Math.Abs(kv.Key.Item1 - best.Item1) > 1 ||
-                                       Math.Abs(kv.Key.Item2 - best.Item2) > 1)
+        int second = votes.Where(kv => Math.Abs(kv.Key.Dy - best.Dy) > 1 ||
+                                       Math.Abs(kv.Key.Dx - best.Dx) > 1)
                           .Select(kv => kv.Value)
                           .DefaultIfEmpty(0)
                           .Max();
@@ -48,7 +48,7 @@ public static class Glow
             foreach (var r in rf)
             {
                 double dy = f.Y - r.Y, dx = f.X - r.X;
-                if (Math.Abs(dy - best.Item1 * VoteBin) <= VoteBin && Math.Abs(dx - best.Item2 * VoteBin) <= VoteBin)
+                if (Math.Abs(dy - best.Dy * VoteBin) <= VoteBin && Math.Abs(dx - best.Dx * VoteBin) <= VoteBin)
                 {
                     sumDy += dy;
                     sumDx += dx;
@@ -85,11 +85,11 @@ public static class Glow
         // Common value: per-cell median across the group.
         double[] common = GridOps.Median(scored.Select(f => f.BackgroundMap!).ToList()).Values
             .Select(v => (double)v).ToArray();
-        var noisyMedian = Stats.Median(scored.Select(f => f.BackgroundNoise).ToList());
+        var medianNoise = Stats.Median(scored.Select(f => f.BackgroundNoise).ToList());
 
         foreach (var f in scored)
         {
-            double noise = f.BackgroundNoise > 0 ? f.BackgroundNoise : noisyMedian;
+            double noise = f.BackgroundNoise > 0 ? f.BackgroundNoise : medianNoise;
             var diff = GridOps.FitResidual(f.BackgroundMap!.Values.Select(v => (double)v).ToArray(), common, rows, cols)
                 .Where(v => !double.IsNaN(v))
                 .ToList();
