@@ -139,9 +139,10 @@ public static class FrameAnalyzer
             if (wSum <= 0) return double.NaN;
             m2 = m2Sum / wSum / 2.0;
         }
-        // The same bound applies to the last moment after the iteration cap.
+        // The same bound and convergence test apply to the last moment after the iteration cap.
         if (m2 <= 0 || m2 >= 0.9 * w2) return double.NaN;
-        return 2.3548200 * Math.Sqrt(m2 * w2 / (w2 - m2));
+        double wLast = m2 * w2 / (w2 - m2);
+        return Math.Abs(wLast / w2 - 1.0) < 1e-3 ? 2.3548200 * Math.Sqrt(wLast) : double.NaN;
     }
 
     public static string? ImageTypeFromPath(string path)

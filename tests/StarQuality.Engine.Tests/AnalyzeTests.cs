@@ -39,6 +39,8 @@ public class AnalyzeTests
     {
         var haloed = FrameAnalyzer.Analyze(TestFrames.Write(new FrameSpec { HaloFraction = 0.1 }));
         Assert.True(haloed.HaloSpread > 1.4 * Clear.Value.HaloSpread);
+        // Most haloed stars' weights don't settle in six rounds and give no width; the rest settle on the halo.
+        Assert.True(haloed.PsfFwhm > 2 * Clear.Value.PsfFwhm);
     }
 
     [Fact]
